@@ -1,0 +1,9 @@
+namespace ClientInstaller.Installers;
+
+/// <summary>
+/// Program creates exactly one implementation, chosen by platform, and calls Install once.
+/// </summary>
+public interface IClientInstaller
+{
+    void Install();
+}
