@@ -29,8 +29,6 @@ public readonly struct LogEvent
         Exception = exception;
         EventId = eventId;
         Properties = properties;
-        // This is left at 0 here and no code shown assigns it, so the formatters leave out the
-        // sequence field.
         Sequence = sequence;
     }
 

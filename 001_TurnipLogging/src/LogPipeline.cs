@@ -18,6 +18,7 @@ public sealed class LogPipeline : ILogService, IDisposable
     private LogSeverity _minimumLevel = LogSeverity.Information;
     private int _defaultSampleRate = 1; // log every event by default
     private int _defaultSampleCounter;
+    private long _sequence;
     /// <summary>
     /// A category filter replaces the global minimum level and the default sample rate for that
     /// category.
@@ -208,7 +209,8 @@ public sealed class LogPipeline : ILogService, IDisposable
             timestampUtc: DateTime.UtcNow,
             level: level,
             message: message,
-            category: normalizedCategory);
+            category: normalizedCategory,
+            sequence: System.Threading.Interlocked.Increment(ref _sequence));
 
         _logService.Log(logEvent);
     }

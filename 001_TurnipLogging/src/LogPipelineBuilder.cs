@@ -127,7 +127,11 @@ public static class LogPipelineBuilder
                     break;
                 case LogSinkKind.ColoredFile:
                     EnsureDirectory(options.FilePath);
-                    services.Add(new ColoredFileLogService(formatter, options.FilePath));
+                    // A file of its own beside the plain one (app.log gives app.colored.log), so that
+                    // File and ColoredFile listed together don't write over each other.
+                    services.Add(new ColoredFileLogService(
+                        formatter,
+                        Path.ChangeExtension(options.FilePath, ".colored" + Path.GetExtension(options.FilePath))));
                     break;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(options), $"Unknown sink: {sinkKind}");

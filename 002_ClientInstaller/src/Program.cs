@@ -10,7 +10,7 @@ internal class Program {
 	{
 		LogPipelineOptions options = new()
 		{
-			Format = LogOutputFormat.TextLine,
+			Format = LogOutputFormat.PlainText,
 			Config = LogConfig.FromEnvironment()
 		};
 
@@ -20,7 +20,8 @@ internal class Program {
 
 		Turnip.Logging.Logger.Configure(LogPipelineBuilder.Build(options));
 		
-		string host = "https://client-downloads.example";
+		// CLIENT_DOWNLOADS_HOST, when set, points the installer at another download server.
+		string host = Environment.GetEnvironmentVariable("CLIENT_DOWNLOADS_HOST") ?? "https://client-downloads.example";
 		HttpFileService fileService = new(host, new TarGzService());
 		FileAuditor auditor = new(fileService);
 

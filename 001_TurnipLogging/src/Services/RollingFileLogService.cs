@@ -102,10 +102,9 @@ public sealed class RollingFileLogService : ILogService
 
         // Format before acquiring the lock so formatter work stays off the critical path.
         var message = _formatter.Format(logEvent);
-        // CRLF is always counted even where WriteLine writes LF only, so the size can overestimate
-        // by 1 byte per line and roll slightly early.
+        // WriteLine ends each line with Environment.NewLine, so that is what is counted.
         var messageBytes = Encoding.UTF8.GetByteCount(message) +
-                           Encoding.UTF8.GetByteCount("\r\n");
+                           Encoding.UTF8.GetByteCount(Environment.NewLine);
 
         lock (_lock)
         {
