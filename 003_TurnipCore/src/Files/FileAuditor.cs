@@ -38,12 +38,11 @@ public sealed class FileAuditor(HttpFileService fileService)
     }
 
     /// <summary>
-    /// Fetches and unpacks into directory each file that <see cref="ValidateChecksums"/> kept.
+    /// Fetches and unpacks into directory each file that <see cref="ValidateChecksums"/> kept;
+    /// TarGzService creates directory when it is missing.
     /// </summary>
     public void ProcessDiscrepancies(string directory, string name, string platform)
     {
-        Directory.CreateDirectory(directory);
-
         foreach (string relativePath in this.discrepancies)
             fileService.DownloadAndExtract($"{name}/{platform}/{relativePath}.tar.gz", directory);
 
