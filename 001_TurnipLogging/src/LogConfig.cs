@@ -107,12 +107,12 @@ public sealed class LogConfig
             if (valuePart.Length == 0)
                 continue;
 
-            // Split optional ":N" sample rate
+            // Split optional ":N" sample rate; a value of only ':' leaves no part and is skipped.
             var valueParts = valuePart.Split(':', 2, StringSplitOptions.RemoveEmptyEntries);
 
             // A valid category name with an unknown level is skipped entirely, so an entry such as
             // "Db=Wrn:5" loses its sample rate too.
-            if (!Enum.TryParse<LogSeverity>(valueParts[0].Trim(), ignoreCase: true, out var level))
+            if (valueParts.Length == 0 || !Enum.TryParse<LogSeverity>(valueParts[0].Trim(), ignoreCase: true, out var level))
                 continue;
 
             var sampleRate = 1;

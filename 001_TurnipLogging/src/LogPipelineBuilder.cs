@@ -97,45 +97,55 @@ public static class LogPipelineBuilder
         // All sinks share one formatter instance.
         var services = new List<ILogService>(options.Sinks.Count + options.AdditionalServices.Count);
 
-        for (var index = 0; index < options.Sinks.Count; index++)
+        try
         {
-            var sinkKind = options.Sinks[index];
-            switch (sinkKind)
+            for (var index = 0; index < options.Sinks.Count; index++)
             {
-                case LogSinkKind.Console:
-                    services.Add(new ConsoleLogService(formatter));
-                    break;
-                case LogSinkKind.AnsiConsole:
-                    services.Add(new AnsiConsoleLogService(formatter));
-                    break;
-                case LogSinkKind.File:
-                    // The directory must exist before the sink opens its file in the constructor,
-                    // because Append mode does not create folders.
-                    EnsureDirectory(options.FilePath);
-                    // Listing File, ColoredFile or RollingFile twice opens the same path more than
-                    // once; FileShare.Read on the first handle makes the second open throw.
-                    services.Add(new FileLogService(formatter, options.FilePath));
-                    break;
-                case LogSinkKind.RollingFile:
-                    EnsureDirectory(options.FilePath);
-                    services.Add(new RollingFileLogService(
-                        formatter,
-                        options.FilePath,
-                        maxBytes: options.MaxBytes,
-                        maxRetainedFiles: options.MaxRetainedFiles,
-                        rollDaily: options.RollDaily));
-                    break;
-                case LogSinkKind.ColoredFile:
-                    EnsureDirectory(options.FilePath);
-                    // A file of its own beside the plain one (app.log gives app.colored.log), so that
-                    // File and ColoredFile listed together don't write over each other.
-                    services.Add(new ColoredFileLogService(
-                        formatter,
-                        Path.ChangeExtension(options.FilePath, ".colored" + Path.GetExtension(options.FilePath))));
-                    break;
-                default:
-                    throw new ArgumentOutOfRangeException(nameof(options), $"Unknown sink: {sinkKind}");
+                var sinkKind = options.Sinks[index];
+                switch (sinkKind)
+                {
+                    case LogSinkKind.Console:
+                        services.Add(new ConsoleLogService(formatter));
+                        break;
+                    case LogSinkKind.AnsiConsole:
+                        services.Add(new AnsiConsoleLogService(formatter));
+                        break;
+                    case LogSinkKind.File:
+                        // The directory must exist before the sink opens its file in the constructor,
+                        // because Append mode does not create folders.
+                        EnsureDirectory(options.FilePath);
+                        // Listing File, ColoredFile or RollingFile twice opens the same path more than
+                        // once; FileShare.Read on the first handle makes the second open throw.
+                        services.Add(new FileLogService(formatter, options.FilePath));
+                        break;
+                    case LogSinkKind.RollingFile:
+                        EnsureDirectory(options.FilePath);
+                        services.Add(new RollingFileLogService(
+                            formatter,
+                            options.FilePath,
+                            maxBytes: options.MaxBytes,
+                            maxRetainedFiles: options.MaxRetainedFiles,
+                            rollDaily: options.RollDaily));
+                        break;
+                    case LogSinkKind.ColoredFile:
+                        EnsureDirectory(options.FilePath);
+                        // A file of its own beside the plain one (app.log gives app.colored.log), so that
+                        // File and ColoredFile listed together don't write over each other.
+                        services.Add(new ColoredFileLogService(
+                            formatter,
+                            Path.ChangeExtension(options.FilePath, ".colored" + Path.GetExtension(options.FilePath))));
+                        break;
+                    default:
+                        throw new ArgumentOutOfRangeException(nameof(options), $"Unknown sink: {sinkKind}");
+                }
             }
+        }
+        catch
+        {
+            // When a sink fails to open, those already opened are disposed so their files are released.
+            foreach (var service in services)
+                service.Dispose();
+            throw;
         }
 
         for (var index = 0; index < options.AdditionalServices.Count; index++)

@@ -115,7 +115,7 @@ public sealed class LoggingTests
     {
         Environment.SetEnvironmentVariable("TURNIP_LOG_LEVEL", "warning");
         Environment.SetEnvironmentVariable("TURNIP_LOG_SAMPLE_RATE", "0");
-        Environment.SetEnvironmentVariable("TURNIP_LOG_CATEGORY_FILTERS", "Db=Debug:3, Net=Wrn:5,=Error,Bare,Ui=,Api=Error:x,db=Trace:2");
+        Environment.SetEnvironmentVariable("TURNIP_LOG_CATEGORY_FILTERS", "Db=Debug:3, Net=Wrn:5,=Error,Bare,Ui=,Ws=:,Api=Error:x,db=Trace:2");
         LogConfig config;
         try
         {
@@ -191,13 +191,23 @@ public sealed class LoggingTests
         var colouredPath = Path.Combine(directory, "coloured.log");
         File.WriteAllText(plainPath, "earlier" + Environment.NewLine);
 
+        // Read while the sinks are still open: a line must reach the file as it is logged.
+        static string ReadOpen(string path)
+        {
+            using var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+            return reader.ReadToEnd();
+        }
+        var nl = Environment.NewLine;
         using (var file = new FileLogService(new NoneFormatter(), plainPath))
+        {
             file.Log(Event(LogSeverity.Information, "one"));
+            Assert.Equal($"earlier{nl}one{nl}", ReadOpen(plainPath));
+        }
         using (var coloured = new ColoredFileLogService(new NoneFormatter(), colouredPath))
+        {
             coloured.Log(Event(LogSeverity.Debug, "two"));
-
-        Assert.Equal(["earlier", "one"], File.ReadAllLines(plainPath));
-        Assert.Equal("\u001b[38;2;173;142;255mtwo\u001b[0m", Assert.Single(File.ReadAllLines(colouredPath)));
+            Assert.Equal($"\u001b[38;2;173;142;255mtwo\u001b[0m{nl}", ReadOpen(colouredPath));
+        }
         Directory.Delete(directory, recursive: true);
     }
 

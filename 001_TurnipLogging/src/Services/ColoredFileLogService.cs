@@ -13,8 +13,8 @@ public class ColoredFileLogService : ILogService
     readonly ILogFormatter _formatter;
     readonly string _filePath;
     /// <summary>
-    /// Without AutoFlush, lines stay in the writer buffer until Dispose and are lost if the process
-    /// exits without it.
+    /// AutoFlush is on, so each line reaches the file as it is logged, even if the process exits
+    /// without Dispose.
     /// </summary>
     readonly StreamWriter _writer;
     bool _disposed;
@@ -62,7 +62,7 @@ public class ColoredFileLogService : ILogService
             access: FileAccess.Write,
             share: FileShare.Read);
 
-        return new StreamWriter(stream);
+        return new StreamWriter(stream) { AutoFlush = true };
     }
 
     public void Dispose()

@@ -12,7 +12,8 @@ public class FileLogService : ILogService
     readonly ILogFormatter _formatter;
     readonly string _filePath;
     /// <summary>
-    /// AutoFlush is off, so written lines reach disk only when the buffer fills or on Dispose.
+    /// AutoFlush is on, so each line reaches the file as it is logged, even if the process exits
+    /// without Dispose.
     /// </summary>
     readonly StreamWriter _writer;
     bool _disposed;
@@ -49,7 +50,7 @@ public class FileLogService : ILogService
             access: FileAccess.Write,
             share: FileShare.Read);
 
-        return new StreamWriter(stream);
+        return new StreamWriter(stream) { AutoFlush = true };
     }
 
     /// <summary>
